@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -39,7 +40,7 @@ namespace DTUScaling
                                             FROM sys.databases d
                                             JOIN sys.database_service_objectives slo
                                             ON d.database_id = slo.database_id;";
-        private static string connectionString = "Server=tcp:opserver.database.example,1433;Database=OpDb;Uid=dbadmin@opserver;Pwd=<password>;Encrypt=yes;TrustServerCertificate=no;Connection Timeout=30;";
+        private static string connectionString = ConfigurationManager.ConnectionStrings["OpDb"].ConnectionString;
 
         static void Main(string[] args)
         {
@@ -127,7 +128,7 @@ namespace DTUScaling
             //
 
             // Set up some variables to get an auth token from Azure Active Directory
-            string aadInstance = "https://login.microsoftonline.com/{0}";
+            string aadInstance = ConfigurationManager.AppSettings["aadInstance"];
             string authority = string.Format(CultureInfo.InvariantCulture, aadInstance, tenant);
 
             // New AuthenticationContext using the instance and the tenant to
@@ -140,7 +141,7 @@ namespace DTUScaling
             {
                 // Acquire a token
                 result = await authContext.AcquireTokenAsync(resourceHostUri,
-                    clientId, new UserCredential(hardcodedUsername, hardcodedPassword));
+                    clientId, new UserPasswordCredential(hardcodedUsername, hardcodedPassword));
             }
             catch (System.Exception ex)
             {
@@ -158,7 +159,7 @@ namespace DTUScaling
         private static string ScaleS3()
         {    
                 Console.WriteLine("Scaling Service Tier to S3. . . ");
-            WebRequest request = WebRequest.Create("https://management.azure.com/subscriptions/<subscription-id>/resourceGroups/Op-ResourceGroup/providers/Microsoft.Sql/servers/opserver/databases/OpDb?api-version=2017-10-01-preview");
+            WebRequest request = WebRequest.Create(ConfigurationManager.AppSettings["databaseUri"]);
                 request.Headers.Add("Authorization", "Bearer " + accesstoken);
                 request.Method = "PATCH";
                 // maxSizeBytes 107374182400 is 100 × 1024³ bytes, i.e. 100 GiB. It must match in
@@ -207,7 +208,7 @@ namespace DTUScaling
         private static string ScaleS4()
         {
             Console.WriteLine("Scaling Service Tier to S4. . . ");
-            WebRequest request = WebRequest.Create("https://management.azure.com/subscriptions/<subscription-id>/resourceGroups/Op-ResourceGroup/providers/Microsoft.Sql/servers/opserver/databases/OpDb?api-version=2017-10-01-preview");
+            WebRequest request = WebRequest.Create(ConfigurationManager.AppSettings["databaseUri"]);
             request.Headers.Add("Authorization", "Bearer " + accesstoken);
             // PATCH changes only the fields sent: the sku name and tier plus the listed
             // properties.
