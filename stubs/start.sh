@@ -11,6 +11,7 @@ exe=$top/src/DTUScaling/bin/Debug/net48
 standin=$top/stubs/AzureStandIn/bin/Debug/net10.0/AzureStandIn.dll
 [ -f "$exe/DTUScaling.exe" ] && [ -f "$standin" ] || dotnet build "$top/DTUScaling.slnx" >&2 || exit 1
 run=$(mktemp -d)
+pid=
 trap 'kill $pid 2>/dev/null; rm -rf "$run"' EXIT
 export TZ=${TZ:-UTC} FAKETIME_DONT_FAKE_MONOTONIC=1 XDG_CONFIG_HOME=$run customTrustedHost=localhost:44300
 fake=()
