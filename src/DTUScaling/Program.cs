@@ -49,7 +49,7 @@ namespace DTUScaling
             SqlConnection connection = new SqlConnection(connectionString);
             SqlCommand command = new SqlCommand(queryString, connection);
             connection.Open();
-            SqlDataReader reader = command.ExecuteReader();
+            SqlDataReader reader = command.ExecuteReader(CommandBehavior.CloseConnection);
             try
             {
                 while (reader.Read())
@@ -62,14 +62,14 @@ namespace DTUScaling
             }
             finally
             {
-                // Always call Close when done reading.
+                // Always call Close when done reading; it closes the connection too.
                 reader.Close();
             }
 
             //Generate Access Token
             Task<AuthenticationResult> access_token = getAccessToken();
-            // Blocks the synchronous Main until sign-in finishes. A failed sign-in returns null,
-            // so the next line throws and the job ends before any tier change.
+            // Blocks the synchronous Main until sign-in finishes. A failed sign-in throws here,
+            // with its cause, and the job ends before any tier change.
             access_token.Wait();
             AuthenticationResult ari = access_token.Result;
             accesstoken = ari.AccessToken;
@@ -136,7 +136,7 @@ namespace DTUScaling
             var authContext = new AuthenticationContext(authority);
             AuthenticationResult result = null;
 
-            // Errors are only written out, not rethrown. Callers must expect a null result.
+            // Errors are written out, then rethrown to the caller.
             try
             {
                 // Acquire a token
@@ -147,6 +147,7 @@ namespace DTUScaling
             {
                 Console.WriteLine(ex.StackTrace);
                 Debug.WriteLine(ex.Message);                
+                throw;
             }
 
             return result;
