@@ -27,7 +27,7 @@ namespace DTUScaling
         private static string sBody = string.Empty;
         private static Application oApp;
 
-        private static string asdf = string.Empty;
+        private static string serviceObjective = string.Empty;
         /// <summary>
         /// Read once, when the class is first used. DayOfWeek.ToString gives the English enum name
         /// in any culture, so the comparisons with "Saturday" and "Sunday" hold on any locale.
@@ -57,7 +57,7 @@ namespace DTUScaling
                     // Each row overwrites the value, so only the last row returned is kept. If no
                     // rows come back it stays empty, matches neither "S3" nor "S4", and the job
                     // scales to S4.
-                    asdf = string.Format("{0}", reader["service_objective"]);
+                    serviceObjective = string.Format("{0}", reader["service_objective"]);
                 }
             }
             finally
@@ -78,20 +78,20 @@ namespace DTUScaling
             Console.WriteLine(aaa);
             // Weekend rule: a database already at S3 on Saturday or Sunday is left alone. A
             // weekend database at S4 still reaches the S4 branch below and is moved to S3.
-            if (aaa == "Saturday" && asdf == "S3" || aaa == "Sunday" && asdf == "S3")  //pag nag saturday or sunday
+            if (aaa == "Saturday" && serviceObjective == "S3" || aaa == "Sunday" && serviceObjective == "S3")  //pag nag saturday or sunday
             {
             }
             else //pag hindi nagsaturday
             {
                 // On weekdays, S3 during hour 2 (02:00 to 02:59 local time) ends the job with no
                 // change and no mail.
-                if (DateTime.Now.Hour == 2 && asdf == "S3")
+                if (DateTime.Now.Hour == 2 && serviceObjective == "S3")
                 {
                     //do nothing
                     return;
                  
                 }
-                else if (asdf == "S4") //S4
+                else if (serviceObjective == "S4") //S4
                 {
                     // S4 is always lowered to S3, on any day and at any hour.
                     RunPost = ScaleS3();
