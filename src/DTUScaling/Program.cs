@@ -32,7 +32,7 @@ namespace DTUScaling
         /// Read once, when the class is first used. DayOfWeek.ToString gives the English enum name
         /// in any culture, so the comparisons with "Saturday" and "Sunday" hold on any locale.
         /// </summary>
-        private static string aaa = DateTime.Now.DayOfWeek.ToString();
+        private static string dayOfWeek = DateTime.Now.DayOfWeek.ToString();
 
         //Database
         private static string queryString = @"SELECT  d.name,   
@@ -75,10 +75,10 @@ namespace DTUScaling
             accesstoken = ari.AccessToken;
             Console.WriteLine("Access token acquired.");
 
-            Console.WriteLine(aaa);
+            Console.WriteLine(dayOfWeek);
             // Weekend rule: a database already at S3 on Saturday or Sunday is left alone. A
             // weekend database at S4 still reaches the S4 branch below and is moved to S3.
-            if (aaa == "Saturday" && serviceObjective == "S3" || aaa == "Sunday" && serviceObjective == "S3")  //pag nag saturday or sunday
+            if (dayOfWeek == "Saturday" && serviceObjective == "S3" || dayOfWeek == "Sunday" && serviceObjective == "S3")  //pag nag saturday or sunday
             {
             }
             else //pag hindi nagsaturday
