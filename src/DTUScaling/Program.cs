@@ -71,8 +71,7 @@ namespace DTUScaling
             // Blocks the synchronous Main until sign-in finishes. A failed sign-in throws here,
             // with its cause, and the job ends before any tier change.
             access_token.Wait();
-            AuthenticationResult ari = access_token.Result;
-            accesstoken = ari.AccessToken;
+            accesstoken = access_token.Result.AccessToken;
             Console.WriteLine("Access token acquired.");
 
             Console.WriteLine(dayOfWeek);
